@@ -66,7 +66,7 @@ namespace HogSpot {
         }
 
         [Fact]
-        public void ScanTotalsEveryLevelAndCountsHardLinksOnce() {
+        public void ScanTotalsEveryLevelAndReportsHardLinkDuplicates() {
             string root = NewDir(), clip = Put(root, "a/b/clip.MP4", 9000), notes = Put(root, "a/notes.txt", 10), bin = Put(root, "bin", 5000);
             link(bin, root + "/a/bin2");
             link(bin, root + "/a/b/bin3");
