@@ -29,6 +29,7 @@ namespace HogSpot {
             uint low = Native.GetCompressedFileSizeW(Native.LongPath(p), out high);
             return (long)high << 32 | low;
         }
+        static string[] Rows(string csv) { return csv.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries); }
         static Dir Sub(Dir d, string name) { return d.Dirs.Find(c => c.Name == name); }
         // Runs go and waits for Done; returns its two arguments (full scan, cancelled).
         static bool[] Run(ScanTree t, Action go) {
@@ -55,7 +56,7 @@ namespace HogSpot {
                 TextWriter old = Console.Out;
                 Console.SetOut(o);
                 try { Program.Main(new[] { dir }); } finally { Console.SetOut(old); }
-                return o.ToString().Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                return Rows(o.ToString());
             };
             string[] rows = main(root);
             Assert.Equal("Path,Type,Size on disk (bytes),Size on disk (MB),Files,Folders,% of folder", rows[0]);
@@ -165,12 +166,12 @@ namespace HogSpot {
             ScanTree t = Scan(name);
             string cell = "\"'" + name.Replace("\"", "\"\"");
             CultureInfo inv = CultureInfo.InvariantCulture;
-            string[] rows = t.ExportCsv(t.Root).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+            string[] rows = Rows(t.ExportCsv(t.Root));
             Assert.Equal(4, rows.Length);
             Assert.StartsWith(cell + "\",Folder,", rows[1]);
             Assert.StartsWith(cell + "\\big\",Folder,", rows[2]);
             Assert.Equal(cell + "\\big\\data.bin\",File," + data + "," + (data / 1048576.0).ToString("F2", inv) + ",,," + (data / (double)t.Root.Size * 100).ToString("F3", inv), rows[3]);
-            string[] sub = t.ExportCsv(Sub(t.Root, "big")).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+            string[] sub = Rows(t.ExportCsv(Sub(t.Root, "big")));
             Assert.Equal(3, sub.Length);
             Assert.EndsWith(",100.000", sub[1]);
             Directory.Delete(tmp + name, true);
