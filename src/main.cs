@@ -110,7 +110,7 @@ namespace HogSpot {
     }
 
     sealed class Insights {
-        public long[] CatSize = new long[9], CatCount = new long[9];
+        public long[] CatSize = new long[Categories.Keys.Length], CatCount = new long[Categories.Keys.Length];
         public List<Tuple<string, long, long, byte>> Exts = new List<Tuple<string, long, long, byte>>();
         public List<FileRef> Largest = new List<FileRef>();
     }
@@ -402,7 +402,7 @@ namespace HogSpot {
                 if (extIndex.TryGetValue(e, out c)) return c;
                 // Index 0 is the empty extension. Once 65535 entries exist, new extensions fall
                 // back to 0 and are grouped with files that have no extension.
-                if (extList.Count >= 65535) return 0;
+                if (extList.Count >= ushort.MaxValue) return 0;
                 c = (ushort)extList.Count;
                 extList.Add(e);
                 extIndex[e] = c;
