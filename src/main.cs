@@ -654,14 +654,14 @@ namespace HogSpot {
         public UnaccountedInfo GetUnaccounted() {
             UnaccountedInfo info = new UnaccountedInfo();
             lock (Sync) {
-                foreach (Dir f in DeniedDirs)
-                    if (!f.Removed) info.Denied.Add(f);
+                foreach (Dir d in DeniedDirs)
+                    if (!d.Removed) info.Denied.Add(d);
                 info.DupBytes = DupBytes;
             }
             // Paths are computed once before sorting instead of once per comparison. This runs
             // outside Sync, on snapshots of Dirs that are never renamed.
             Dictionary<Dir, string> paths = new Dictionary<Dir, string>();
-            foreach (Dir i in info.Denied) paths[i] = i.FullPath();
+            foreach (Dir d in info.Denied) paths[d] = d.FullPath();
             info.Denied.Sort((a, b) => string.Compare(paths[a], paths[b], StringComparison.OrdinalIgnoreCase));
             // The count is taken before trimming to 500, so it still reports the full total.
             info.DeniedCount = info.Denied.Count;
